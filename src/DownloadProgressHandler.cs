@@ -1,0 +1,4 @@
+namespace jvnotify
+{
+    public delegate void DownloadProgressHandler(object sender, DownloadEventArgs e);
+}
