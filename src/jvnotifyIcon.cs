@@ -35,7 +35,7 @@ namespace jvnotify
             else { installVersion = args[0]; }
 
             if (Application.ExecutablePath.Contains("Solmevik")) { installVersion = "91b"; destDirectory = "C:\\jobview91"; }
-            else { destDirectory = Application.ExecutablePath.Substring(0, Application.ExecutablePath.LastIndexOf("\\")); }
+            else { destDirectory = Path.GetDirectoryName(Application.ExecutablePath); }
 
             if (Application.UserAppDataPath.ToUpper().Contains("SOLMEVIK"))
             {
@@ -168,7 +168,7 @@ namespace jvnotify
                 string[] filez = Directory.GetFiles(destDirectory + "\\jvUtemp\\download");
                 foreach (string fna in filez)
                 {
-                    string fullfilename = fna.Substring(fna.LastIndexOf("\\") + 1);
+                    string fullfilename = Path.GetFileName(fna);
                     if (fullfilename.Substring(fullfilename.LastIndexOf(".")).ToUpper() == ".ZIP")
                     {
                         ICSharpCode.SharpZipLib.Zip.FastZip fz = new ICSharpCode.SharpZipLib.Zip.FastZip();

@@ -1,0 +1,8 @@
+using System;
+
+namespace jvnotify
+{
+    public class DownloadEventArgs : EventArgs
+    {
+    }
+}
