@@ -29,9 +29,9 @@ namespace jvnotify
         public jvnotifyIcon(string[] args)
         {
             // stop if started from the clarion directory
-            if (Application.ExecutablePath.ToUpper().Contains("CLARION6")) { notifyIcon.Visible = false; Application.Exit(); }
+            if (Application.ExecutablePath.ToUpper().Contains("CLARION6")) { notifyIcon.Visible = false; Environment.Exit(0); }
             
-            if (args.Length == 0) { notifyIcon.Visible = false; Application.Exit(); }
+            if (args.Length == 0) { notifyIcon.Visible = false; Environment.Exit(0); }
             else { installVersion = args[0]; }
 
             if (Application.ExecutablePath.Contains("Solmevik")) { installVersion = "91b"; destDirectory = "C:\\jobview91"; }
@@ -67,12 +67,12 @@ namespace jvnotify
             delaycounter++;
 
             // once job.exe is no longer running, exit
-            if (!IsJobStillRunning("JOB")) { notifyIcon.Visible = false; Application.Exit(); }
+            if (!IsJobStillRunning("JOB")) { notifyIcon.Visible = false; Application.Exit(); return; }
             
             // if the jvnotify process is running already, kill this one
             Process[] jvn = Process.GetProcessesByName("jvnotify");
-            if (jvn.Length > 1) { notifyIcon.Visible = false; Application.Exit(); }
-            if (errorcount > 0) { notifyIcon.Visible = false; Application.Exit(); }
+            if (jvn.Length > 1) { notifyIcon.Visible = false; Application.Exit(); return; }
+            if (errorcount > 0) { notifyIcon.Visible = false; Application.Exit(); return; }
             
             // delaycounter == 2 is no delay, delaycounter == 720 is a 2 hour delay
             if (delaycounter == 2 || delaycounter == 720)
@@ -92,9 +92,9 @@ namespace jvnotify
             
                     notifyIcon.Visible = true;
                     notifyIcon.ShowBalloonTip(6000, "FenlaLio Download in Progress", "You may continue to use your software while new updated programs are delivered to your computer.", ToolTipIcon.Info);
+                    pausePlease = true;
                     downloadone(arrayitem);
                     
-                    pausePlease = true;
                     while (pausePlease) { Application.DoEvents(); }
                     
                     // reset the timer delay counter since we did a download
@@ -121,7 +121,7 @@ namespace jvnotify
             downloader.ProgressChanged += new DownloadProgressHandler(downloader_ProgressChanged);
             downloader.DownloadComplete += new EventHandler(downloader_DownloadComplete);
             try { downloader.AsyncDownload("http://www.fenlalio.example/" + installVersion + "/" + actualFileList[arrayNumb], destDirectory + "\\jvUtemp\\download"); }
-            catch { pausePlease = false; }
+            catch { errorcount++; pausePlease = false; }
         }
         private void downloader_ProgressChanged(object sender, DownloadEventArgs e)
         {
