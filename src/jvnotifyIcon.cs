@@ -84,16 +84,13 @@ namespace jvnotify
 
                 if (actualFileList.Count > 0)
                 {
-                    int arrayitem = 0;
-                    FileDownloader fd = new FileDownloader();
-
                     // make a temp directory
                     if (!Directory.Exists(destDirectory + "\\jvUtemp\\download")) { Directory.CreateDirectory(destDirectory + "\\jvUtemp\\download"); }
             
                     notifyIcon.Visible = true;
                     notifyIcon.ShowBalloonTip(6000, "FenlaLio Download in Progress", "You may continue to use your software while new updated programs are delivered to your computer.", ToolTipIcon.Info);
                     pausePlease = true;
-                    downloadone(arrayitem);
+                    downloadone(0);
                     
                     while (pausePlease) { Application.DoEvents(); }
                     
