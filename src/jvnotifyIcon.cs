@@ -220,8 +220,7 @@ namespace jvnotify
                 string serverFileDate = ReadFileOnServer("http://www.fenlalio.example/" + installVersion + "/" + val);
                 if (serverFileDate != "Fri, 01 Jan 1901 01:01:01 GMT")
                 {
-                    DateTime serverFileDateTime = new DateTime();
-                    serverFileDateTime = SgetDateTime(serverFileDate);
+                    DateTime serverFileDateTime = SgetDateTime(serverFileDate);
                     DateTime localdate = System.IO.File.GetLastWriteTimeUtc(destDirectory + "\\" + valz);
                     if(serverFileDateTime.CompareTo(localdate) > 0) { actualFileList.Add(val); }
                 }
@@ -294,8 +293,7 @@ namespace jvnotify
             int h = Convert.ToInt32(serverFileDate.Substring(17, 2));
             int min = Convert.ToInt32(serverFileDate.Substring(20, 2));
             int s = Convert.ToInt32(serverFileDate.Substring(23, 2));
-            DateTime setTimmer = new DateTime(y, m, d, h, min, s);
-            return setTimmer;
+            return new DateTime(y, m, d, h, min, s);
         }
     }
 }
