@@ -8,10 +8,10 @@ namespace jvnotify
         {
         }
 
-        public void Unzip(string sourcefilename, string destfilename)
+        public void Unzip(string sourcefilename, string destdirectory)
         {
             FastZip fz = new FastZip();
-            fz.ExtractZip(sourcefilename, destfilename, "");
+            fz.ExtractZip(sourcefilename, destdirectory, "");
         }
     }
 }
